@@ -247,7 +247,7 @@ namespace Example
             sb.Append($" arms={(player.localArmsTransform.parent.parent.gameObject.activeSelf ? "shown" : "hidden")}");
             sb.Append($" filter={effect?.intensity.value ?? 0f} width={material?.GetFloat("_Width") ?? 0f}");
             sb.Append($" far={player.gameplayCamera.farClipPlane} bob={camera.localPosition.y:F2} pitch={pitch:F0} music={music}");
-            sb.Append($" enemies={Object.FindObjectsOfType<EnemyAI>().Count(e => !e.isEnemyDead)}");
+            sb.Append($" cursedGuns={states.Count(s => s.IsCurseActive)} enemies={Object.FindObjectsOfType<EnemyAI>().Count(e => !e.isEnemyDead)}");
             return sb.ToString();
         }
 

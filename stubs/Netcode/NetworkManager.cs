@@ -112,6 +112,7 @@ namespace Unity.Netcode
             _inbox = new Inbox();
             _connectedClientsIds.Clear();
             SpawnManager.SpawnedObjects.Clear();
+            SpawnManager.NextObjectId = 1;
             IsServer = IsClient = IsHost = IsListening = false;
             if (wasServer)
             {
