@@ -100,7 +100,7 @@ namespace Example
             RoundManager = roundObject.AddComponent<RoundManager>();
             RoundManager.currentLevel = level;
             RoundManager.AnomalyRandom = new System.Random(1234);
-            RoundManager.allEnemyVents = new[] { MakeVent(new Vector3(100f, -50f, 0f)), MakeVent(new Vector3(110f, -50f, 10f)) };
+            RoundManager.allEnemyVents = new[] { MakeVent(new Vector3(100f, -200f, 0f)), MakeVent(new Vector3(110f, -200f, 10f)) };
             foreach (var node in new[] { new Vector3(40f, 0f, 0f), new Vector3(0f, 0f, 40f), new Vector3(-40f, 0f, 0f) })
             {
                 var ai = new GameObject("OutsideAINode") { tag = "OutsideAINode" };
@@ -247,7 +247,8 @@ namespace Example
             sb.Append($" arms={(player.localArmsTransform.parent.parent.gameObject.activeSelf ? "shown" : "hidden")}");
             sb.Append($" filter={effect?.intensity.value ?? 0f} width={material?.GetFloat("_Width") ?? 0f}");
             sb.Append($" far={player.gameplayCamera.farClipPlane} bob={camera.localPosition.y:F2} pitch={pitch:F0} music={music}");
-            sb.Append($" cursedGuns={states.Count(s => s.IsCurseActive)} enemies={Object.FindObjectsOfType<EnemyAI>().Count(e => !e.isEnemyDead)}");
+            var alive = Object.FindObjectsOfType<EnemyAI>().Where(e => !e.isEnemyDead).ToList();
+            sb.Append($" cursedGuns={states.Count(s => s.IsCurseActive)} enemies={alive.Count} chasing={alive.Count(e => e.targetPlayer == player)}");
             return sb.ToString();
         }
 
@@ -308,7 +309,6 @@ namespace Example
         private EnemyAI Place(EnemyType type, Vector3 position)
         {
             var ai = Object.Instantiate(type.enemyPrefab, position, Quaternion.identity).GetComponent<EnemyAI>();
-            ai.isOutside = true;
             ai.NetworkObject.Spawn();
             RoundManager.SpawnedEnemies.Add(ai);
             return ai;

@@ -40,6 +40,12 @@ public class EnemyAI : NetworkBehaviour
     public int currentBehaviourStateIndex;
     public PlayerControllerB inSpecialAnimationWithPlayer;
 
+    /// <summary>The facility lies far below the surface, so depth tells inside from outside.</summary>
+    public virtual void Start()
+    {
+        isOutside = transform.position.y > -80f;
+    }
+
     public void StopSearch(AISearchRoutine search, bool clear = true)
     {
         search.inProgress = false;
