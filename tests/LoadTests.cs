@@ -23,5 +23,28 @@ namespace Tests
             Assert.Contains(typeof(DoomEffect).AssemblyQualifiedName, HDRenderPipelineGlobalSettings.instance.afterPostProcessCustomPostProcesses);
             Assert.Contains(Plugin.ModGUID, Harmony.GetPatchInfo(typeof(ShotgunItem).GetMethod("Update")).Owners);
         }
+
+        [Fact]
+        public void MissingBundleIsLoggedAndTheModStaysUp()
+        {
+            var round = Game.Start();
+            string bundle = Path.Combine("Assets", "shotgundoomassets");
+            File.Move(bundle, bundle + ".away");
+            var log = new StringWriter();
+            var console = System.Console.Out;
+            System.Console.SetOut(log);
+            try
+            {
+                DoomAssets.Load();
+            }
+            finally
+            {
+                System.Console.SetOut(console);
+                File.Move(bundle + ".away", bundle);
+            }
+            Assert.Contains("[Error  :ShotGunDoom] AssetBundle 'shotgundoomassets' not found", log.ToString());
+            round.Run("wait 1");
+            Assert.Contains("doom=off", round.Status());
+        }
     }
 }

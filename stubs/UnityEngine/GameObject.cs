@@ -161,7 +161,6 @@ namespace UnityEngine
     {
         public GameObject gameObject { get; internal set; }
         public Transform transform => gameObject.transform;
-        public string tag => gameObject.tag;
 
         public T GetComponent<T>() => gameObject.GetComponent<T>();
         public Component GetComponent(Type type) => gameObject.GetComponent(type);
@@ -210,8 +209,6 @@ namespace UnityEngine
             if (routine.MoveNext()) _coroutines.Add(co);
             return co;
         }
-
-        public void StopAllCoroutines() => _coroutines.Clear();
 
         /// <summary>Calls a lifecycle method found by name, of any access, as the engine does.</summary>
         internal void Call(string method)
