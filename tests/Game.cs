@@ -15,7 +15,8 @@ namespace Tests
     /// <summary>Starts a fresh round as host, with every setting back at its default.</summary>
     internal static class Game
     {
-        public const ushort Port = 17777;
+        /// <summary>One port a test run, so runs side by side do not meet.</summary>
+        public static readonly ushort Port = (ushort)(20000 + Environment.ProcessId % 20000);
 
         public static Round Start(params string[] settings)
         {
