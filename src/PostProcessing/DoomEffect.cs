@@ -1,4 +1,3 @@
-using System;
 using ShotGunDoom.Assets;
 using ShotGunDoom.Config;
 using UnityEngine;
@@ -11,32 +10,31 @@ namespace ShotGunDoom.PostProcessing
     /// The DOOM pixel filter, run by HDRP after post processing once DoomVolumeManager has
     /// registered it. Its material comes from the asset bundle.
     /// </summary>
-    [Serializable]
     public sealed class DoomEffect : CustomPostProcessVolumeComponent, IPostProcessComponent
     {
         /// <summary>Starts at 0, so the filter is off until DOOM mode raises it.</summary>
         public ClampedFloatParameter intensity = new ClampedFloatParameter(0f, 0f, 1f);
 
-        private Material m_Material;
+        private Material Material;
 
-        public bool IsActive() => m_Material != null && intensity.value > 0f;
+        public bool IsActive() => Material != null && intensity.value > 0f;
 
         public override CustomPostProcessInjectionPoint injectionPoint => CustomPostProcessInjectionPoint.AfterPostProcess;
 
         public override void Setup()
         {
-            m_Material = DoomAssets.DoomPostProcessMaterial;
+            Material = DoomAssets.DoomPostProcessMaterial;
         }
 
         public override void Render(CommandBuffer cmd, HDCamera camera, RTHandle source, RTHandle destination)
         {
-            if (m_Material == null) return;
+            if (Material == null) return;
 
-            m_Material.SetFloat("_Intensity", intensity.value);
+            Material.SetFloat("_Intensity", intensity.value);
             // The width comes from the host's snapshot while one is held.
-            m_Material.SetFloat("_Width", ModConfig.ActivePixelFilterWidth);
-            m_Material.SetTexture("_InputTexture", source);
-            HDUtils.DrawFullScreen(cmd, m_Material, destination);
+            Material.SetFloat("_Width", ModConfig.ActivePixelFilterWidth);
+            Material.SetTexture("_InputTexture", source);
+            HDUtils.DrawFullScreen(cmd, Material, destination);
         }
     }
 }

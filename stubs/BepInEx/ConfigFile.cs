@@ -52,15 +52,12 @@ namespace BepInEx.Configuration
         public void Save()
         {
             var sb = new StringBuilder();
-            // Sections in first-bind order, then sections only found in the file.
-            foreach (string section in _entries.Keys.Concat(_raw.Keys).Select(k => k.Item1).Distinct())
+            // Sections in first-bind order.
+            foreach (string section in _entries.Keys.Select(k => k.Item1).Distinct())
             {
                 sb.AppendLine("[" + section + "]");
                 foreach (IConfigEntry entry in _entries.Values.Where(e => e.Section == section))
                     entry.WriteTo(sb.AppendLine());
-                // Keep values for keys nobody bound.
-                foreach (var pair in _raw.Where(p => p.Key.Item1 == section && !_entries.ContainsKey(p.Key)))
-                    sb.AppendLine().AppendLine(pair.Key.Item2 + " = " + pair.Value);
                 sb.AppendLine();
             }
             Directory.CreateDirectory(Path.GetDirectoryName(ConfigFilePath));
