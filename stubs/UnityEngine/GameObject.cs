@@ -23,10 +23,6 @@ namespace UnityEngine
         /// <summary>False for prefabs and other assets: they take no part in frames or scene look-ups.</summary>
         internal bool InScene => !_destroyed && !transform.root.gameObject._asset;
 
-        public GameObject() : this("New Game Object")
-        {
-        }
-
         public GameObject(string name) : this(name, false)
         {
         }

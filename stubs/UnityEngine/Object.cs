@@ -53,20 +53,16 @@ namespace UnityEngine
 
         public static bool operator !=(Object a, Object b) => !(a == b);
 
-        public static implicit operator bool(Object o) => o != null;
-
         public override bool Equals(object other) => other is Object o ? this == o : other == null && _destroyed;
 
         public override int GetHashCode() => base.GetHashCode();
 
         public override string ToString() => name;
 
+        /// <summary>A GameObject is copied with its tree; any other object member-wise.</summary>
         public static T Instantiate<T>(T original) where T : Object
         {
-            if (original is GameObject go)
-                return (T)(Object)CloneTree(go, null);
-            if (original is Component c)
-                return (T)(Object)CloneTree(c.gameObject, null).GetComponent(c.GetType());
+            if (original is GameObject go) return (T)(Object)CloneTree(go, null);
             var copy = (T)original.MemberwiseClone();
             copy._destroyed = false;
             Live.Add(copy);
@@ -75,18 +71,15 @@ namespace UnityEngine
 
         public static T Instantiate<T>(T original, Transform parent) where T : Object
         {
-            var root = original is Component c ? c.gameObject : (GameObject)(Object)original;
-            var copy = CloneTree(root, parent);
-            return original is Component oc ? (T)(Object)copy.GetComponent(oc.GetType()) : (T)(Object)copy;
+            return (T)(Object)CloneTree((GameObject)(Object)original, parent);
         }
 
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
         {
-            var root = original is Component c ? c.gameObject : (GameObject)(Object)original;
-            var copy = CloneTree(root, null);
+            var copy = CloneTree((GameObject)(Object)original, null);
             copy.transform.position = position;
             copy.transform.rotation = rotation;
-            return original is Component oc ? (T)(Object)copy.GetComponent(oc.GetType()) : (T)(Object)copy;
+            return (T)(Object)copy;
         }
 
         /// <summary>
