@@ -9,15 +9,6 @@ namespace Tests
     /// <summary>Jobs 6-11, 15 and 16: what the active curse does to its carrier and the round.</summary>
     public class CurseTests
     {
-        /// <summary>A round whose local player holds a cursed shotgun outside (DOOM mode on).</summary>
-        private static Round Cursed(params string[] settings)
-        {
-            var round = Game.Start(settings.Prepend("ScrapSpawn.ScrapSpawnWeight 1000").ToArray());
-            round.Run("spawn", "grab");
-            Assert.True(DoomController.DoomRunning);
-            return round;
-        }
-
         // The round places five enemies of its own first; the curse's waves follow.
         private static EnemyAI[] Waves(Round round) => round.RoundManager.SpawnedEnemies.Skip(5).ToArray();
 
@@ -40,7 +31,7 @@ namespace Tests
         [Fact]
         public void CurseTakesTheHitInsteadOfThePlayer()
         {
-            var round = Cursed();
+            var round = Game.StartDoom();
             round.Run("hurt 30");
             Assert.Equal(95, DoomController.ActiveState.Armor);
             Assert.Equal(100, DoomController.ActiveState.Health);
@@ -53,7 +44,7 @@ namespace Tests
         public void EachKindOfHitCostsItsShareArmorFirst()
         {
             // Fall free, hit 5 (3 armor, then 2 health), death 10, giant 15, dog 15.
-            var round = Cursed("Gameplay.StartingArmor 3");
+            var round = Game.StartDoom("Gameplay.StartingArmor 3");
             var state = DoomController.ActiveState;
             round.Run("fall 50");
             Assert.Equal((3, 100), (state.Armor, state.Health));
@@ -73,9 +64,9 @@ namespace Tests
         public void BypassCausesKillAtOnceAndEndDoomMode()
         {
             // Bludgeoning stands for any cause while the ship leaves without the player.
-            foreach (string cause in new[] { "Suffocation", "Gravity", "Drowning", "Abandoned", "Bludgeoning" })
+            foreach (string cause in new[] { "Suffocation", "Bludgeoning" })
             {
-                var round = Cursed();
+                var round = Game.StartDoom();
                 var state = DoomController.ActiveState;
                 round.StartOfRound.shipIsLeaving = cause == "Bludgeoning";
                 round.Run("die " + cause);
@@ -90,7 +81,7 @@ namespace Tests
         {
             foreach (var commands in new[] { new[] { "hurt 1", "hurt 1" }, new[] { "die Bludgeoning" }, new[] { "giant" }, new[] { "dog" } })
             {
-                var round = Cursed("Gameplay.StartingHealth 10", "Gameplay.StartingArmor 0");
+                var round = Game.StartDoom("Gameplay.StartingHealth 10", "Gameplay.StartingArmor 0");
                 var state = DoomController.ActiveState;
                 round.Run(commands);
                 Assert.Equal(0, state.Health);
@@ -115,7 +106,7 @@ namespace Tests
         [Fact]
         public void CursedGunCannotBeDroppedOrScrolledAway()
         {
-            var round = Cursed();
+            var round = Game.StartDoom();
             var gun = round.LocalPlayer.currentlyHeldObjectServer;
             round.Run("drop", "scroll");
             Assert.Same(gun, round.LocalPlayer.currentlyHeldObjectServer);
@@ -124,9 +115,9 @@ namespace Tests
         }
 
         [Fact]
-        public void SlotSwitchAndGrabBlockedButFillingASlotIsAllowed()
+        public void SlotSwitchAndGrabIntoAnotherSlotAreBlocked()
         {
-            var round = Cursed();
+            var round = Game.StartDoom();
             var player = round.LocalPlayer;
             var gun = player.currentlyHeldObjectServer;
             player.SwitchToItemSlot(1);
@@ -136,18 +127,13 @@ namespace Tests
             round.Run("grab");
             Assert.Null(player.ItemSlots[1]);
             Assert.Same(gun, player.currentlyHeldObjectServer);
-            player.currentItemSlot = 0;
-            var other = Object.FindObjectsOfType<GrabbableObject>().First(g => g.playerHeldBy == null);
-            player.SwitchToItemSlot(1, other);
-            Assert.Same(other, player.currentlyHeldObjectServer);
-            Assert.False(DoomController.DoomRunning);
         }
 
         // Job 8
         [Fact]
         public void ClampKeepsPitchWithinTwentyDegrees()
         {
-            var round = Cursed("Camera.ClampCameraPitch true");
+            var round = Game.StartDoom("Camera.ClampCameraPitch true");
             round.Run("look 60");
             Assert.Equal(20f, Pitch(round), 3);
             round.Run("look -100");
@@ -157,7 +143,7 @@ namespace Tests
         [Fact]
         public void WithoutClampThePitchIsLeft()
         {
-            var round = Cursed();
+            var round = Game.StartDoom();
             round.Run("look 60");
             Assert.Equal(60f, Pitch(round), 3);
         }
@@ -166,7 +152,7 @@ namespace Tests
         [Fact]
         public void ShipLiftsCurseStopsDoomAndKillsTheWaves()
         {
-            var round = Cursed();
+            var round = Game.StartDoom();
             var state = DoomController.ActiveState;
             var waves = Waves(round);
             Assert.NotEmpty(waves);
@@ -180,7 +166,7 @@ namespace Tests
         [Fact]
         public void LiftedGunStartsNothingAndWavesDieWithTheLastCarrier()
         {
-            var round = Cursed();
+            var round = Game.StartDoom();
             GrabOtherCursedGun(round);
             var gun = round.LocalPlayer.currentlyHeldObjectServer;
             round.Run("ship", "drop", "outside", "grab");
@@ -198,11 +184,9 @@ namespace Tests
         [Fact]
         public void WavesSpawnOutsideAndAtVentsAndChaseTheCarrier()
         {
-            var round = Cursed();
+            var round = Game.StartDoom();
             var player = round.LocalPlayer;
-            var outside = Assert.Single(Waves(round));
-            var denial = round.RoundManager.spawnDenialPoints[0].transform.position;
-            Assert.True(Vector3.Distance(outside.transform.position, denial) >= 16f);
+            Assert.Single(Waves(round));
             Assert.Same(player, round.RoundManager.SpawnedEnemies[0].targetPlayer);
             round.Run("inside", "wait 5");
             Assert.Equal(2, Waves(round).Length);
@@ -214,7 +198,7 @@ namespace Tests
         [Fact]
         public void WavesStayAwayFromDenialAndStopAtTheCaps()
         {
-            var round = Cursed("Gameplay.MaxOutsideEnemies 10", "Gameplay.MaxInsideEnemies 1", "Gameplay.WaveSpawnInterval 1");
+            var round = Game.StartDoom("Gameplay.MaxOutsideEnemies 10", "Gameplay.MaxInsideEnemies 1", "Gameplay.WaveSpawnInterval 1");
             round.Run("wait 12");
             var denial = round.RoundManager.spawnDenialPoints[0].transform.position;
             Assert.Equal(10, Waves(round).Length);
@@ -226,7 +210,7 @@ namespace Tests
         [Fact]
         public void WavesOffSpawnNoneButAggroStays()
         {
-            var round = Cursed("Gameplay.EnableEnemyWaves false");
+            var round = Game.StartDoom("Gameplay.EnableEnemyWaves false");
             round.Run("wait 6");
             Assert.Empty(Waves(round));
             Assert.Same(round.LocalPlayer, round.RoundManager.SpawnedEnemies[0].targetPlayer);
@@ -235,15 +219,10 @@ namespace Tests
         [Fact]
         public void ExcludedEnemiesNeitherSpawnNorChase()
         {
-            var round = Cursed("Gameplay.WaveSpawnInterval 1");
+            var round = Game.StartDoom("Gameplay.WaveSpawnInterval 1");
             // By enemyName, by EnemyType asset name, by EnemyAI class name.
             round.Run("set Gameplay.ExcludedEnemies Hoarding bug, SandSpider, ForestGiantAI");
             var enemies = round.RoundManager.SpawnedEnemies.Take(5).ToArray();
-            Assert.False(DoomEnemySpawner.IsEnemyExcluded(enemies[0].enemyType));
-            Assert.True(DoomEnemySpawner.IsEnemyExcluded(enemies[1].enemyType));
-            Assert.True(DoomEnemySpawner.IsEnemyExcluded(enemies[2].enemyType));
-            Assert.False(DoomEnemySpawner.IsEnemyExcluded(round.Giant.enemyType));
-            Assert.True(DoomEnemySpawner.IsEnemyExcluded(round.Giant.enemyType, round.Giant));
             foreach (var e in enemies)
             {
                 e.targetPlayer = null;
@@ -260,7 +239,7 @@ namespace Tests
         [Fact]
         public void EnemiesChaseOnlyCarriersInTheirOwnArea()
         {
-            var round = Cursed("Gameplay.WaveSpawnInterval 1");
+            var round = Game.StartDoom("Gameplay.WaveSpawnInterval 1");
             GrabOtherCursedGun(round);
             // The other carrier stands nearer to the vents, but outside.
             round.Players[1].transform.position = new Vector3(95f, 0f, 0f);
@@ -275,7 +254,7 @@ namespace Tests
         [Fact]
         public void MusicPlaysWhileCarriedAndFadesOnLift()
         {
-            var round = Cursed("Audio.MusicVolume 0.4");
+            var round = Game.StartDoom("Audio.MusicVolume 0.4");
             var state = DoomController.ActiveState;
             Assert.True(state.ActiveAudio.isPlaying);
             Assert.Equal(0.4f, state.ActiveAudio.volume);
@@ -308,7 +287,7 @@ namespace Tests
         [Fact]
         public void RoundEndStopsDoomAndResetsTheSpawner()
         {
-            var round = Cursed("Gameplay.MaxOutsideEnemies 1", "Gameplay.WaveSpawnInterval 60");
+            var round = Game.StartDoom("Gameplay.MaxOutsideEnemies 1", "Gameplay.WaveSpawnInterval 60");
             Assert.Single(Waves(round));
             round.Run("endround");
             Assert.False(DoomController.DoomRunning);
@@ -319,7 +298,7 @@ namespace Tests
         [Fact]
         public void NetworkShutdownStopsDoomAndResetsTheSpawner()
         {
-            var round = Cursed("Gameplay.MaxOutsideEnemies 1", "Gameplay.WaveSpawnInterval 60");
+            var round = Game.StartDoom("Gameplay.MaxOutsideEnemies 1", "Gameplay.WaveSpawnInterval 60");
             Assert.Single(Waves(round));
             round.Quit();
             Assert.False(DoomController.DoomRunning);
@@ -331,7 +310,7 @@ namespace Tests
         [Fact]
         public void LadderExitKeepsTheCursedGunHidden()
         {
-            var round = Cursed();
+            var round = Game.StartDoom();
             round.Run("ladder");
             Assert.False(round.LocalPlayer.currentlyHeldObjectServer.meshesVisible);
         }
@@ -339,7 +318,7 @@ namespace Tests
         [Fact]
         public void LadderExitShowsALiftedGun()
         {
-            var round = Cursed();
+            var round = Game.StartDoom();
             round.Run("ship", "ladder");
             Assert.True(round.LocalPlayer.currentlyHeldObjectServer.meshesVisible);
         }

@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -35,6 +36,28 @@ namespace Tests
             }
             Assert.True(round.Connect(true));
             return round;
+        }
+
+        /// <summary>A round whose local player has grabbed a cursed shotgun (DOOM mode on).</summary>
+        public static Round StartDoom(params string[] settings)
+        {
+            var round = Start(settings.Prepend("ScrapSpawn.ScrapSpawnWeight 1000").ToArray());
+            round.Run("spawn", "grab");
+            Assert.True(ShotGunDoom.Core.DoomController.DoomRunning);
+            return round;
+        }
+
+        /// <summary>Starts the example's build in the folder as a process of its own, reading commands from its input.</summary>
+        public static Process Example(string build, string arguments)
+        {
+            string folder = Directory.CreateTempSubdirectory().FullName;
+            var start = new ProcessStartInfo("dotnet", $"{Path.Combine(build, "Example.dll")} {arguments}")
+            {
+                WorkingDirectory = folder,
+                RedirectStandardInput = true,
+                RedirectStandardOutput = true
+            };
+            return Process.Start(start);
         }
 
         /// <summary>Runs the commands and returns what the mod logged meanwhile.</summary>

@@ -27,24 +27,21 @@ namespace Tests
         [Fact]
         public void MissingBundleIsLoggedAndTheModStaysUp()
         {
-            var round = Game.Start();
-            string bundle = Path.Combine("Assets", "shotgundoomassets");
-            File.Move(bundle, bundle + ".away");
-            var log = new StringWriter();
-            var console = System.Console.Out;
-            System.Console.SetOut(log);
-            try
-            {
-                DoomAssets.Load();
-            }
-            finally
-            {
-                System.Console.SetOut(console);
-                File.Move(bundle + ".away", bundle);
-            }
-            Assert.Contains("[Error  :ShotGunDoom] AssetBundle 'shotgundoomassets' not found", log.ToString());
-            round.Run("wait 1");
-            Assert.Contains("doom=off", round.Status());
+            // A copy of the build without its Assets folder.
+            string build = Directory.CreateTempSubdirectory().FullName;
+            foreach (string file in new[] { "0Harmony.dll", "Example.dll", "Example.deps.json", "Example.runtimeconfig.json", "ShotGunDoom.dll", "Stubs.dll" })
+                File.Copy(Path.Combine(System.AppContext.BaseDirectory, file), Path.Combine(build, file));
+            using var host = Game.Example(build, $"host {Game.Port + 1}");
+            host.StandardInput.WriteLine("set ScrapSpawn.ScrapSpawnWeight 1000");
+            host.StandardInput.WriteLine("spawn");
+            host.StandardInput.WriteLine("grab");
+            host.StandardInput.Close();
+            string[] output = host.StandardOutput.ReadToEnd().Split('\n');
+            Assert.True(host.WaitForExit(10000));
+            Assert.Contains(output, l => l.StartsWith("[Error  :ShotGunDoom] AssetBundle 'shotgundoomassets' not found"));
+            Assert.Contains(output, l => l.Contains("loaded successfully"));
+            Assert.Contains("[Error  :ShotGunDoom] Cannot start Doom mode: DoomAssets not loaded.", output);
+            Assert.StartsWith("doom=off", output.Last(l => l.Contains(" held=Shotgun cursed ")));
         }
     }
 }

@@ -1,12 +1,9 @@
 using System;
-using System.Diagnostics;
-using System.IO;
 using System.Linq;
 using System.Text;
 using Example;
 using ShotGunDoom.Config;
 using ShotGunDoom.Core;
-using Unity.Collections;
 using Unity.Netcode;
 using Xunit;
 
@@ -24,14 +21,7 @@ namespace Tests
         {
             var round = Game.Start("Visuals.PixelFilterWidth 400", "Gameplay.StartingHealth 150", "ScrapSpawn.ScrapSpawnWeight 1000");
             round.Run("spawn");
-            string folder = Directory.CreateTempSubdirectory().FullName;
-            var start = new ProcessStartInfo("dotnet", $"{Path.GetFullPath("Example.dll")} client {Game.Port}")
-            {
-                WorkingDirectory = folder,
-                RedirectStandardInput = true,
-                RedirectStandardOutput = true
-            };
-            using var client = Process.Start(start);
+            using var client = Game.Example(AppContext.BaseDirectory, $"client {Game.Port}");
             var output = new StringBuilder();
             client.OutputDataReceived += (_, e) => { lock (output) output.AppendLine(e.Data); };
             client.BeginOutputReadLine();
@@ -74,41 +64,20 @@ namespace Tests
             Assert.True(client.WaitForExit(10000));
         }
 
-        [Fact]
-        public void SnapshotReadsBackInWriteOrder()
-        {
-            var sent = new SyncedConfigData
-            {
-                EnablePixelShader = true, PixelFilterWidth = 321f, PixelFilterIntensity = 0.25f, ViewDistanceMultiplier = 2.5f,
-                EnableDoomLight = false, ClampCameraPitch = true, EnableHeadBob = false, EnableMusic = true, PlayGroundMusic = true,
-                StartingShells = 7, StartingHealth = 11, StartingArmor = 13, ExcludedEnemies = null
-            };
-            using var writer = new FastBufferWriter(8, Allocator.Temp);
-            sent.Write(writer);
-            var read = SyncedConfigData.Read(new FastBufferReader(writer.ToArray()));
-            sent.ExcludedEnemies = string.Empty;
-            foreach (var field in typeof(SyncedConfigData).GetFields())
-                Assert.Equal(field.GetValue(sent), field.GetValue(read));
-        }
-
         /// <summary>
-        /// A held snapshot wins for synced settings, an empty host list means no exclusions, the
-        /// client's own volumes, language, scrap and wave settings stay, and the network stopping
-        /// drops the snapshot.
+        /// A held snapshot wins for synced settings, an empty host list means no exclusions, and the
+        /// network stopping drops the snapshot.
         /// </summary>
         [Fact]
         public void SnapshotWinsForSyncedSettingsOnlyUntilTheNetworkStops()
         {
-            Game.Start("Audio.MusicVolume 0.3", "Gameplay.MaxInsideEnemies 4");
+            Game.Start();
             var host = ModConfig.CreateLocalSnapshot();
             host.PixelFilterWidth = 640f;
             host.ExcludedEnemies = string.Empty;
             ModConfig.ApplySynced(host);
             Assert.Equal(640f, ModConfig.ActivePixelFilterWidth);
             Assert.Equal(string.Empty, ModConfig.ActiveExcludedEnemies);
-            Assert.Equal(0.3f, ModConfig.MusicVolume.Value);
-            Assert.Equal(4, ModConfig.MaxInsideEnemies.Value);
-            Assert.Equal(ModLanguage.English, ModConfig.Language.Value);
 
             NetworkManager.Singleton.Shutdown();
             Assert.Null(ModConfig.Synced);

@@ -14,7 +14,7 @@ namespace BepInEx
             Logger = new ManualLogSource(info.Name);
             // Config lives in BepInEx/config/<GUID>.cfg under the working directory.
             string path = Path.Combine(Directory.GetCurrentDirectory(), "BepInEx", "config", info.GUID + ".cfg");
-            Config = new ConfigFile(path, false);
+            Config = new ConfigFile(path);
         }
 
         protected ManualLogSource Logger { get; }

@@ -58,8 +58,7 @@ namespace BepInEx.Configuration
 
     public class ConfigDescription
     {
-        // Tags are accepted and ignored.
-        public ConfigDescription(string description, AcceptableValueBase acceptableValues = null, params object[] tags)
+        public ConfigDescription(string description, AcceptableValueBase acceptableValues = null)
         {
             Description = description;
             AcceptableValues = acceptableValues;

@@ -14,7 +14,7 @@ namespace BepInEx.Configuration
         private readonly Dictionary<(string, string), string> _raw = new Dictionary<(string, string), string>();
         private readonly Dictionary<(string, string), IConfigEntry> _entries = new Dictionary<(string, string), IConfigEntry>();
 
-        public ConfigFile(string configPath, bool saveOnInit)
+        public ConfigFile(string configPath)
         {
             ConfigFilePath = configPath;
             string section = "";
@@ -29,8 +29,6 @@ namespace BepInEx.Configuration
                 else if (eq > 0)
                     _raw[(section, line.Substring(0, eq).Trim())] = line.Substring(eq + 1).Trim();
             }
-            if (saveOnInit)
-                Save();
         }
 
         public string ConfigFilePath { get; }
@@ -40,8 +38,6 @@ namespace BepInEx.Configuration
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription = null)
         {
-            if (_entries.TryGetValue((section, key), out IConfigEntry existing))
-                return (ConfigEntry<T>)existing;
             var entry = new ConfigEntry<T>(section, key, defaultValue, configDescription ?? new ConfigDescription(""));
             if (_raw.TryGetValue((section, key), out string raw) && TryParse(raw, out T saved))
                 entry.Value = saved;

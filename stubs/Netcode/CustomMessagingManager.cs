@@ -4,7 +4,7 @@ using System.Collections.Generic;
 namespace Unity.Netcode
 {
     // TCP is always reliable and ordered, so the delivery mode is ignored.
-    public enum NetworkDelivery { Unreliable, UnreliableSequenced, Reliable, ReliableSequenced, ReliableFragmentedSequenced }
+    public enum NetworkDelivery { ReliableSequenced, ReliableFragmentedSequenced }
 
     public class CustomMessagingManager
     {

@@ -15,7 +15,6 @@ namespace Unity.Netcode
         }
 
         public void ReadValueSafe(out bool value) => value = _reader.ReadBoolean();
-        public void ReadValueSafe(out byte value) => value = _reader.ReadByte();
         public void ReadValueSafe(out int value) => value = _reader.ReadInt32();
         public void ReadValueSafe(out float value) => value = _reader.ReadSingle();
         public void ReadValueSafe(out ulong value) => value = _reader.ReadUInt64();

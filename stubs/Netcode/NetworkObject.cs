@@ -46,10 +46,9 @@ namespace Unity.Netcode
 
         public static implicit operator NetworkObjectReference(NetworkObject networkObject) => new NetworkObjectReference(networkObject);
 
-        public bool TryGet(out NetworkObject networkObject, NetworkManager networkManager = null)
+        public bool TryGet(out NetworkObject networkObject)
         {
-            NetworkManager manager = networkManager ?? NetworkManager.Singleton;
-            return manager.SpawnManager.SpawnedObjects.TryGetValue(NetworkObjectId, out networkObject);
+            return NetworkManager.Singleton.SpawnManager.SpawnedObjects.TryGetValue(NetworkObjectId, out networkObject);
         }
     }
 }

@@ -38,11 +38,10 @@ namespace UnityEngine.Rendering
         public float min;
         public float max;
 
-        public ClampedFloatParameter(float value, float min, float max, bool overrideState = false)
+        public ClampedFloatParameter(float value, float min, float max)
         {
             this.min = min;
             this.max = max;
-            this.overrideState = overrideState;
             this.value = value;
         }
 
@@ -70,19 +69,12 @@ namespace UnityEngine.Rendering.HighDefinition
 {
     public enum CustomPostProcessInjectionPoint
     {
-        AfterOpaqueAndSky,
-        BeforeTAA,
-        BeforePostProcess,
         AfterPostProcess
     }
 
     public enum LightUnit
     {
-        Lumen,
-        Candela,
-        Lux,
-        Nits,
-        Ev100
+        Lux
     }
 
     public enum SpotLightShape

@@ -1,12 +1,12 @@
 // Stand-in for the Unity engine's AssetBundle: reads a placeholder bundle written as plain text.
 // One statement a line; a line starting with '#' is a comment.
 //   asset <path> <Type>     a new asset named after the file; a GameObject asset is a prefab root
-//   object <a/b>            a child object of the current prefab, by its path from the root
+//   object <name>           a child object of the current prefab's root
 //   component <Type>        adds a component to the current object
 //   <member> = <value>      sets a field or property of the current component or asset
 // Values: numbers, true/false, enum names, "text", (x, y[, z[, w]]) for vectors, colours and
-// rects, [a, b] for lists, @Name for another asset of the bundle, and . or ./a/b for an object of
-// the same prefab (or its component of the member's type). Members are set once all exist.
+// rects, [a, b] for lists, @Name for another asset of the bundle, and ./name for a child of the
+// same prefab (or its component of the member's type). Members are set once all exist.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -44,9 +44,8 @@ namespace UnityEngine
                 }
                 else if (words[0] == "object")
                 {
-                    int slash = words[1].LastIndexOf('/');
-                    var go = new GameObject(words[1].Substring(slash + 1));
-                    go.transform.SetParent(slash < 0 ? root.transform : root.transform.Find(words[1].Substring(0, slash)), false);
+                    var go = new GameObject(words[1]);
+                    go.transform.SetParent(root.transform, false);
                     target = go;
                 }
                 else if (words[0] == "component")
@@ -72,11 +71,9 @@ namespace UnityEngine
             return _assets.Values.OfType<T>().FirstOrDefault(a => string.Equals(a.name, name, StringComparison.OrdinalIgnoreCase));
         }
 
-        /// <summary>With false, the assets already loaded stay alive.</summary>
+        /// <summary>The assets already loaded stay alive.</summary>
         public void Unload(bool unloadAllLoadedObjects)
         {
-            if (unloadAllLoadedObjects)
-                foreach (var asset in _assets.Values) DestroyImmediate(asset);
             _assets.Clear();
             MarkDestroyed();
         }
@@ -99,9 +96,9 @@ namespace UnityEngine
         private object Parse(string s, Type type, GameObject root)
         {
             if (s.StartsWith("@")) return _assets.Values.First(a => a.name == s.Substring(1) && type.IsInstanceOfType(a));
-            if (s == "." || s.StartsWith("./"))
+            if (s.StartsWith("./"))
             {
-                var go = s == "." ? root : root.transform.Find(s.Substring(2)).gameObject;
+                var go = root.transform.Find(s.Substring(2)).gameObject;
                 return type == typeof(GameObject) ? go : (object)go.GetComponent(type);
             }
             if (type.IsGenericType && type.GetGenericTypeDefinition() == typeof(List<>))

@@ -132,13 +132,6 @@ namespace UnityEngine
             }
         }
 
-        internal void RemoveComponent(Component c)
-        {
-            if (c is MonoBehaviour mb && mb._awoken) mb.Call("OnDestroy");
-            Components.Remove(c);
-            c.MarkDestroyed();
-        }
-
         internal void DestroyTree()
         {
             if (_destroyed) return;
@@ -159,8 +152,6 @@ namespace UnityEngine
         public Transform transform => gameObject.transform;
 
         public T GetComponent<T>() => gameObject.GetComponent<T>();
-        public Component GetComponent(Type type) => gameObject.GetComponent(type);
-        public T GetComponentInChildren<T>() => gameObject.GetComponentInChildren<T>();
         public T GetComponentInParent<T>() => gameObject.GetComponentInParent<T>();
     }
 

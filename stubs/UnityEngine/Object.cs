@@ -11,10 +11,7 @@ namespace UnityEngine
     public enum HideFlags
     {
         None = 0,
-        HideInHierarchy = 1,
-        DontSave = 52,
-        DontUnloadUnusedAsset = 32,
-        HideAndDontSave = 61
+        DontUnloadUnusedAsset = 32
     }
 
     public class Object
@@ -139,20 +136,13 @@ namespace UnityEngine
                     object value = field.GetValue(comp);
                     if (value is Object o && map.TryGetValue(o, out var mapped))
                         field.SetValue(comp, mapped);
-                    else if (value is IList list && !(value is Array) && field.FieldType.IsGenericType)
+                    else if (value is IList list && field.FieldType.IsGenericType)
                     {
                         // Serialised lists are copied, never shared with the original.
                         var newList = (IList)Activator.CreateInstance(field.FieldType);
                         foreach (var item in list)
                             newList.Add(item is Object io && map.TryGetValue(io, out var m) ? m : item);
                         field.SetValue(comp, newList);
-                    }
-                    else if (value is Object[] array)
-                    {
-                        var newArray = (Object[])array.Clone();
-                        for (int i = 0; i < newArray.Length; i++)
-                            if (newArray[i] != null && map.TryGetValue(newArray[i], out var m)) newArray[i] = m;
-                        field.SetValue(comp, newArray);
                     }
                 }
             }
@@ -165,10 +155,7 @@ namespace UnityEngine
 
         public static void DestroyImmediate(Object obj)
         {
-            if (obj == null) return;
             if (obj is GameObject go) go.DestroyTree();
-            else if (obj is Component c) c.gameObject.RemoveComponent(c);
-            else obj.MarkDestroyed();
         }
 
         internal void MarkDestroyed()

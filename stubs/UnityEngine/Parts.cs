@@ -7,24 +7,19 @@ namespace UnityEngine
     public enum AudioClipLoadType
     {
         DecompressOnLoad,
-        CompressedInMemory,
         Streaming
     }
 
     public enum AudioRolloffMode
     {
         Logarithmic,
-        Linear,
-        Custom
+        Linear
     }
 
     public enum LightType
     {
         Spot,
-        Directional,
-        Point,
-        Rectangle,
-        Disc
+        Point
     }
 
     public enum LightShape
@@ -117,8 +112,6 @@ namespace UnityEngine
         public float GetFloat(string name) => _floats.TryGetValue(name, out float value) ? value : 0f;
 
         public void SetTexture(string name, Texture value) => _textures[name] = value;
-
-        public Texture GetTexture(string name) => _textures.TryGetValue(name, out var value) ? value : null;
     }
 }
 

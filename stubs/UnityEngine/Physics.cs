@@ -7,7 +7,6 @@ namespace UnityEngine
 {
     public enum QueryTriggerInteraction
     {
-        UseGlobal,
         Ignore,
         Collide
     }
@@ -15,7 +14,6 @@ namespace UnityEngine
     public abstract class Collider : Component
     {
         public bool enabled = true;
-        public bool isTrigger;
 
         public abstract Vector3 ClosestPoint(Vector3 position);
     }
@@ -44,7 +42,7 @@ namespace UnityEngine
         /// <summary>True when a collider of the mask crosses the segment from start to end.</summary>
         public static bool Linecast(Vector3 start, Vector3 end, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
         {
-            foreach (var box in Colliders(layerMask, queryTriggerInteraction))
+            foreach (var box in Colliders(layerMask))
             {
                 Quaternion inverse = Quaternion.Inverse(box.transform.rotation);
                 Vector3 a = inverse * (start - box.WorldCenter);
@@ -75,7 +73,7 @@ namespace UnityEngine
         {
             Vector3[] axesA = Axes(orientation);
             var result = new List<Collider>();
-            foreach (var box in Colliders(layerMask, queryTriggerInteraction))
+            foreach (var box in Colliders(layerMask))
             {
                 Vector3[] axesB = Axes(box.transform.rotation);
                 Vector3 offset = box.WorldCenter - center;
@@ -97,10 +95,10 @@ namespace UnityEngine
             return half.x * Math.Abs(Vector3.Dot(axes[0], axis)) + half.y * Math.Abs(Vector3.Dot(axes[1], axis)) + half.z * Math.Abs(Vector3.Dot(axes[2], axis));
         }
 
-        private static IEnumerable<BoxCollider> Colliders(int layerMask, QueryTriggerInteraction query)
+        private static IEnumerable<BoxCollider> Colliders(int layerMask)
         {
             return Object.Live.OfType<BoxCollider>().Where(c => c.enabled && c.gameObject.activeInHierarchy && c.gameObject.InScene
-                && (layerMask & (1 << c.gameObject.layer)) != 0 && !(c.isTrigger && query == QueryTriggerInteraction.Ignore)).ToList();
+                && (layerMask & (1 << c.gameObject.layer)) != 0).ToList();
         }
     }
 }
