@@ -301,7 +301,7 @@ namespace ShotGunDoom.Core
             // Synced every frame, so the effect turns off even if StopDoom was never reached.
             PostProcessing.DoomVolumeManager.SetEffectActive(DoomRunning);
 
-            if (DoomRunning && ActiveState != null && ActiveState.IsCurseActive && CurrentHUD != null)
+            if (DoomRunning && ActiveState != null && ActiveState.IsCurseActive)
             {
                 // Dying or switching away from the cursed shotgun ends the mode immediately.
                 if (player.isPlayerDead || player.currentlyHeldObjectServer != ActiveState.Shotgun)
@@ -309,6 +309,9 @@ namespace ShotGunDoom.Core
                     StopDoom(ActiveState);
                     return;
                 }
+
+                if (CurrentHUD == null)
+                    return;
 
                 // Pins health, stamina and carry weight every frame while the mode runs. Damage is
                 // tracked in the state's Health and Armor instead.
