@@ -369,7 +369,7 @@ namespace ShotGunDoom.Network
 
                 if (validHit)
                 {
-                    localPlayer.KillPlayer((localPlayer.transform.position - shotgunPosition).normalized * 5 * 1.0f, true, CauseOfDeath.Gunshots, 0, default(Vector3), false);
+                    localPlayer.KillPlayer((localPlayer.transform.position - shotgunPosition).normalized * 5, true, CauseOfDeath.Gunshots, 0, default(Vector3), false);
                 }
             }
 
