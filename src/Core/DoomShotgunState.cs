@@ -306,10 +306,10 @@ public class DoomShotgunState : MonoBehaviour
 
             // Enemy spawning while a living carrier is outside the ship
             if (player != null && !player.isPlayerDead && !player.isInHangarShipRoom)
-        {
-            DoomEnemySpawner.TickPerFrame();
+            {
+                DoomEnemySpawner.TickPerFrame();
+            }
         }
-    }
 
         // These must stay last so the next tick can compare against this tick's values.
         CurseLiftedLastFrame = CurseLifted;
